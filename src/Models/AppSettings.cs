@@ -1,0 +1,76 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using System.Text.Json.Serialization;
+
+namespace PaceMateApp.Models
+{
+    public partial class AppSettings : ObservableObject
+    {
+        // ── Процессные настройки ──────────────────────────────────────────────
+        [ObservableProperty] private bool _overlaysLocked;
+        /// <summary>
+        /// Each field generates a public property that raises PropertyChanged when set. The hotkey
+        /// ids start at 0, and nothing in this class links an id to its matching display text, so
+        /// setting one never updates the other.
+        /// </summary>
+        [ObservableProperty] private int _lockHotkeyId;
+        [ObservableProperty] private int _hideHotkeyId;
+        [ObservableProperty] private int _lineDiffZoomInHotkeyId;
+        [ObservableProperty] private int _lineDiffZoomOutHotkeyId;
+
+        // ── Видимость окон ────────────────────────────────────────────────────
+        [ObservableProperty] private bool _showTelemetry;
+        [ObservableProperty] private bool _showDelta;
+        [ObservableProperty] private bool _showDeltaHistory;
+        [ObservableProperty] private bool _showSpeedDiffWindow;
+        [ObservableProperty] private bool _showSectors;
+        [ObservableProperty] private bool _showStats;
+        [ObservableProperty] private bool _showGForce;
+        [ObservableProperty] private bool _showGForceCircle;
+        [ObservableProperty] private bool _showBrake;
+        [ObservableProperty] private bool _showBrake2;
+        [ObservableProperty] private bool _showBrakeDistance;
+        [ObservableProperty] private bool _showBrakeDistance2;
+        [ObservableProperty] private bool _showSteerDiffWindow;
+        [ObservableProperty] private bool _showLineDiffWindow;
+        [ObservableProperty] private bool _showRotationDiffWindow;
+        [ObservableProperty] private bool _showCornerDelta;
+        [ObservableProperty] private bool _showCornerBrakePreview;
+        [ObservableProperty] private bool _showFuelSaveDistance;
+        [ObservableProperty] private bool _showFuel;
+
+        // ── Правила отображения ───────────────────────────────────────────────
+        [ObservableProperty] private bool _brakeDistanceInvertFill;
+        /// <summary>
+        /// The field initializers here and below are the defaults for a new instance. Fields
+        /// without one start at false, 0 or the enum's default.
+        /// </summary>
+        [ObservableProperty] private FuelReferenceMode _fuelReferenceMode = FuelReferenceMode.ReferenceLap;
+        [ObservableProperty] private bool _mainMaximized;
+        [ObservableProperty] private bool _lineDiffShowCarWidth;
+        /// <summary>
+        /// Starts at 0. The class stores any double without validation or clamping.
+        /// </summary>
+        [ObservableProperty] private double _lineDiffCarWidthOverride;
+        [ObservableProperty] private bool _showFullThrottleCorners;
+        [ObservableProperty] private bool _sequenceReferenceLap;
+        [ObservableProperty] private bool _driverLapsShowAllDrivers;
+        [ObservableProperty] private bool _driverLapsOnlyFavorites;
+
+        // ── Прочее ────────────────────────────────────────────────────────────
+        [ObservableProperty] private bool _softwareRendering;
+        /// <summary>
+        /// Fully opaque by default. Values are not clamped here, so any range check must happen
+        /// where the value is applied.
+        /// </summary>
+        [ObservableProperty] private double _globalOpacity = 1.0;
+        [ObservableProperty] private string _language = "EN";
+        /// <summary>
+        /// These default texts describe the hotkeys, but the ids above are still 0 until set
+        /// separately.
+        /// </summary>
+        [ObservableProperty] private string _lockHotkeyText = "F10";
+        [ObservableProperty] private string _hideHotkeyText = "F12";
+        [ObservableProperty] private string _lineDiffZoomInHotkeyText = "+";
+        [ObservableProperty] private string _lineDiffZoomOutHotkeyText = "-";
+    }
+}
