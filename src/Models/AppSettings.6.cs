@@ -61,7 +61,6 @@ namespace PaceMateApp.Models
         [ObservableProperty] private string _colorOrange = "#FF8C00";
         [ObservableProperty] private string _colorBrakePro = "#a10000";
         [ObservableProperty] private string _colorBrakeUser = "#fa0202";        
-        [ObservableProperty] private double _myBrakeOpacity = 1.0; 
         [ObservableProperty] private string _colorThrottlePro = "#219900";
         [ObservableProperty] private string _colorThrottleUser = "#38fa02";
         [ObservableProperty] private bool _warnBrake = true;

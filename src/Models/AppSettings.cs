@@ -39,12 +39,11 @@ namespace PaceMateApp.Models
         [ObservableProperty] private bool _showFuel;
 
         // ── Правила отображения ───────────────────────────────────────────────
-        [ObservableProperty] private bool _brakeDistanceInvertFill;
         /// <summary>
         /// The field initializers here and below are the defaults for a new instance. Fields
         /// without one start at false, 0 or the enum's default.
         /// </summary>
-        [ObservableProperty] private FuelReferenceMode _fuelReferenceMode = FuelReferenceMode.ReferenceLap;
+        [ObservableProperty] private FuelReferenceMode _fuelReferenceMode = FuelReferenceMode.LastLap;
         [ObservableProperty] private bool _mainMaximized;
         [ObservableProperty] private bool _lineDiffShowCarWidth;
         /// <summary>
@@ -55,22 +54,5 @@ namespace PaceMateApp.Models
         [ObservableProperty] private bool _sequenceReferenceLap;
         [ObservableProperty] private bool _driverLapsShowAllDrivers;
         [ObservableProperty] private bool _driverLapsOnlyFavorites;
-
-        // ── Прочее ────────────────────────────────────────────────────────────
-        [ObservableProperty] private bool _softwareRendering;
-        /// <summary>
-        /// Fully opaque by default. Values are not clamped here, so any range check must happen
-        /// where the value is applied.
-        /// </summary>
-        [ObservableProperty] private double _globalOpacity = 1.0;
-        [ObservableProperty] private string _language = "EN";
-        /// <summary>
-        /// These default texts describe the hotkeys, but the ids above are still 0 until set
-        /// separately.
-        /// </summary>
-        [ObservableProperty] private string _lockHotkeyText = "F10";
-        [ObservableProperty] private string _hideHotkeyText = "F12";
-        [ObservableProperty] private string _lineDiffZoomInHotkeyText = "+";
-        [ObservableProperty] private string _lineDiffZoomOutHotkeyText = "-";
     }
 }

@@ -183,7 +183,7 @@ namespace PaceMateApp.ViewModels
 
                 // Distance driven in metres across laps, e.g. lap count 2 at 0.25 of a 4000 m
                 // track gives 9000 m, so it keeps rising through the finish line.
-                double absoluteTotalDist = (_lapCount + liveDist) * trackLen;
+                float absoluteTotalDist = (_lapCount + liveDist) * trackLen;
 
                 bool shouldFlushRunning = false;
 

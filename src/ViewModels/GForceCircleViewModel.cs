@@ -67,7 +67,7 @@ public partial class GForceCircleViewModel : ObservableObject, IDisposable
 
     private void OnSettingsChanged(SettingsChangedMessage message)
     {
-        if (message.PropertyName == nameof(MyCarSettings.OpacityGForceCircle))
+        if (message.PropertyName == nameof(AppSettings.OpacityGForceCircle))
         {
             Application.Current.Dispatcher.BeginInvoke(() =>
             {

@@ -189,7 +189,7 @@ namespace PaceMateApp.ViewModels
             float diff = liveKmh - refKmh;
             DiffText = (diff > 0 ? "+" : "") + diff.ToString("0") + " km/h";
 
-            byte alpha = BrushCache.ZuAlpha(_baseOpacity, 1);
+            byte alpha = BrushCache.ZuAlpha(_baseOpacity, 0);
             AktualisiereHintergruende(alpha);
 
             if (diff >= 1.5f)

@@ -236,7 +236,7 @@ namespace PaceMateApp.ViewModels
                 float exitDistance = Settings?.StatsExitDistanceMeters ?? 40f;
                 // Tracking only runs when the tracker could set up corners from the reference
                 // data. Without reference data the display keeps its last corner values.
-                if (_tracker.StelleKurvenSicher(message.RefData, exitDistance, vollgasFiltern: runDerKurve))
+                if (_tracker.StelleKurvenSicher(message.RefData, exitDistance, nurBremskurven: runDerKurve))
                     _tracker.Update(currentDistPct, currentSpeed, myPos);
             }
 
