@@ -5,7 +5,7 @@ namespace PaceMateApp.Views;
 public partial class DriveView : UserControl
 {
     /// <summary>
-    /// Placeholder view with an empty grid.
+    /// The overlays with their switches and settings rows; the DataContext is the MainViewModel.
     /// </summary>
     public DriveView()
     {
