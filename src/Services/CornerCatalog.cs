@@ -38,7 +38,7 @@ namespace PaceMateApp.Services
             => $"{r.TrackId}|{r.TrackName}|{(int)MathF.Round(laenge / 10f)}";
 
         /// <summary>Arbeitsverzeichnis unter %AppData%.</summary>
-        private static string Verzeichnis => Path.Combine(
+        private static string Verzeichnis => CustomCornerStore.VerzeichnisUeberschreibung ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PaceMateApp", "corners");
 
         private static string PfadFuer(int trackId, float laenge)
