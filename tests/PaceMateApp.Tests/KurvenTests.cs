@@ -6,7 +6,7 @@ using Xunit;
 namespace PaceMateApp.Tests;
 
 /// <summary>Corners, braking and fuel-save zones on the synthetic circuit of <see cref="TestStrecke"/>.</summary>
-[Collection("Kurven")]
+[Collection("Gemeinsamer Zustand")]
 public sealed class KurvenTests : IDisposable
 {
     private static readonly TestStrecke Strecke = new();

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PaceMateApp.Tests;
 
-[Collection("Broker")]
+[Collection("Gemeinsamer Zustand")]
 public class TelemetryEventBrokerTests
 {
     [Fact]

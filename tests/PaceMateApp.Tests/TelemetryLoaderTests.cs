@@ -4,6 +4,7 @@ using Xunit;
 
 namespace PaceMateApp.Tests;
 
+[Collection("Gemeinsamer Zustand")]
 public class TelemetryLoaderTests
 {
     [Fact]
