@@ -98,13 +98,22 @@ public sealed class TrackGeometry
         return max - min;
     }
 
+    /// <summary>
+    /// A GPS point in metres east (X) and north (Y) of <paramref name="ursprung"/>, on a flat plane
+    /// through it; close enough over the few kilometres of a track.
+    /// </summary>
+    internal static (double X, double Y) AufEbene(ReferencePoint p, ReferencePoint ursprung)
+    {
+        const double proGrad = ErdRadiusMeter * Math.PI / 180;
+        return ((p.Lon - ursprung.Lon) * proGrad * Math.Cos(ursprung.Lat * Math.PI / 180),
+                (p.Lat - ursprung.Lat) * proGrad);
+    }
+
     /// <summary>Heading per sample from the positions on a plane around the first point.</summary>
     private static double[] KursAusGps(List<ReferencePoint> punkte, float laenge, int n)
     {
-        double lat0 = punkte[0].Lat * Math.PI / 180, lon0 = punkte[0].Lon;
-        double proGrad = ErdRadiusMeter * Math.PI / 180;
-        var x = Abtasten(punkte, p => (p.Lon - lon0) * proGrad * Math.Cos(lat0), laenge, n);
-        var y = Abtasten(punkte, p => (p.Lat - punkte[0].Lat) * proGrad, laenge, n);
+        var x = Abtasten(punkte, p => AufEbene(p, punkte[0]).X, laenge, n);
+        var y = Abtasten(punkte, p => AufEbene(p, punkte[0]).Y, laenge, n);
         var kurs = new double[n];
         for (int k = 0; k < n; k++)
         {
