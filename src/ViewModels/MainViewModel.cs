@@ -20,6 +20,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public AppSettings Settings { get; }
     public IReadOnlyList<OverlaySettingsViewModel> Overlays { get; }
+    public LapsViewModel Laps { get; }
+    public TrackMapViewModel TrackMap { get; } = new();
+
+    /// <summary>The overlays on a scaled picture of the screen (layout editor).</summary>
+    public IReadOnlyList<LayoutItemViewModel> Layout { get; }
 
     /// <summary>The sim is connected (live or a replayed file).</summary>
     [ObservableProperty] private bool _isConnected;
@@ -33,6 +38,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Settings = SettingsManager.Instance.Current;
         _publisher = new TelemetryPublisher(Settings, SettingsManager.Instance.SaveDeferred);
         Overlays = OverlayCatalog.Alle.Select(d => new OverlaySettingsViewModel(d, Settings, farbeWaehlen)).ToList();
+        Layout = OverlayCatalog.Alle.Select(d => new LayoutItemViewModel(d, Settings)).ToList();
+        Laps = new LapsViewModel(Settings, OpponentRecorderService.Instance.GetSessionCustIds);
+        Laps.PropertyChanged += OnLapsChanged;
+        TelemetryEventBroker.SessionInfoUpdated += OnSessionInfo;
+        AppTexts.Subscribe(OnLanguageChanged);
 
         TelemetryLoader.Instance.OnConnected += OnConnected;
         TelemetryLoader.Instance.OnDisconnected += OnDisconnected;
@@ -46,6 +56,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         foreach (var d in OverlayCatalog.Alle)
             OverlayFenster.Setze(d, IstAn(d), Settings.OverlaysLocked);
+    }
+
+    private void OnLapsChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(LapsViewModel.Referenz)) return;
+        _publisher.Referenz = Laps.Referenz;
+        TrackMap.Zeige(Laps.Referenz);
+    }
+
+    private void OnSessionInfo(SessionInfoMessage m)
+    {
+        if (m.YamlInfo != null) Application.Current?.Dispatcher.BeginInvoke(() => Laps.ZeigeSession(m.YamlInfo));
+    }
+
+    private void OnLanguageChanged()
+    {
+        foreach (var item in Layout) item.Refresh();
     }
 
     private bool IstAn(OverlayDescriptor d) =>
@@ -86,8 +113,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         TelemetryLoader.Instance.OnConnected -= OnConnected;
         TelemetryLoader.Instance.OnDisconnected -= OnDisconnected;
         Settings.PropertyChanged -= OnSettingsChanged;
+        Laps.PropertyChanged -= OnLapsChanged;
+        TelemetryEventBroker.SessionInfoUpdated -= OnSessionInfo;
+        AppTexts.Unsubscribe(OnLanguageChanged);
         _publisher.Dispose();
         foreach (var o in Overlays) o.Dispose();
+        foreach (var item in Layout) item.Dispose();
+        Laps.Dispose();
         TelemetryLoader.Instance.Stop();
         WindowManager.Instance.CloseAll();
     }
