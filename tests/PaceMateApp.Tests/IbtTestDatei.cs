@@ -1,4 +1,6 @@
 using System.Text;
+using PaceMateApp.Services;
+using Xunit;
 
 namespace PaceMateApp.Tests;
 
@@ -154,6 +156,30 @@ internal sealed class IbtTestDatei : IDisposable
                     else w.Write(x);
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// Replays the file as the sim through TelemetryLoader (the stand-in reads it from
+    /// PACEMATE_IBT_REPLAY) and returns once the replay has ended.
+    /// </summary>
+    public void SpieleAb()
+    {
+        using var fertig = new ManualResetEventSlim();
+        Action getrennt = fertig.Set;
+        var loader = TelemetryLoader.Instance;
+        loader.OnDisconnected += getrennt;
+        Environment.SetEnvironmentVariable("PACEMATE_IBT_REPLAY", Pfad);
+        try
+        {
+            loader.Start();
+            Assert.True(fertig.Wait(TimeSpan.FromSeconds(20)));
+        }
+        finally
+        {
+            loader.Stop();
+            Environment.SetEnvironmentVariable("PACEMATE_IBT_REPLAY", null);
+            loader.OnDisconnected -= getrennt;
         }
     }
 

@@ -14,10 +14,9 @@ public class TelemetryLoaderTests
         var ereignisse = new List<string>();
         var zeiten = new List<double>();
         int strecke = 0;
-        using var fertig = new ManualResetEventSlim();
         var loader = TelemetryLoader.Instance;
         Action verbunden = () => ereignisse.Add("verbunden");
-        Action getrennt = () => { ereignisse.Add("getrennt"); fertig.Set(); };
+        Action getrennt = () => ereignisse.Add("getrennt");
         Action<IRSDKSharper.IRacingSdk> info = sdk =>
         {
             ereignisse.Add("info");
@@ -28,16 +27,12 @@ public class TelemetryLoaderTests
         loader.OnDisconnected += getrennt;
         loader.OnSessionInfoReady += info;
         loader.OnTelemetryDataReady += daten;
-        Environment.SetEnvironmentVariable("PACEMATE_IBT_REPLAY", ibt.Pfad);
         try
         {
-            loader.Start();
-            Assert.True(fertig.Wait(TimeSpan.FromSeconds(20)));
+            ibt.SpieleAb();
         }
         finally
         {
-            loader.Stop();
-            Environment.SetEnvironmentVariable("PACEMATE_IBT_REPLAY", null);
             loader.OnConnected -= verbunden;
             loader.OnDisconnected -= getrennt;
             loader.OnSessionInfoReady -= info;

@@ -46,7 +46,6 @@ public sealed class TelemetryPublisherTests : IDisposable
         var nachrichten = new List<TelemetryUpdateMessage>();
         var roh = new List<Roh>();
         var infos = new List<SessionInfoMessage>();
-        using var fertig = new ManualResetEventSlim();
         var loader = TelemetryLoader.Instance;
 
         using var publisher = new TelemetryPublisher(settings, () => gespeichert++) { Referenz = referenz };
@@ -56,23 +55,16 @@ public sealed class TelemetryPublisherTests : IDisposable
             sdk.Data.GetBool("OnPitRoad", 0)));
         Action<TelemetryUpdateMessage> empfangen = nachrichten.Add;
         Action<SessionInfoMessage> info = infos.Add;
-        Action getrennt = fertig.Set;
         loader.OnTelemetryDataReady += mitschreiben;
-        loader.OnDisconnected += getrennt;
         TelemetryEventBroker.TelemetryUpdated += empfangen;
         TelemetryEventBroker.SessionInfoUpdated += info;
-        Environment.SetEnvironmentVariable("PACEMATE_IBT_REPLAY", ibt.Pfad);
         try
         {
-            loader.Start();
-            Assert.True(fertig.Wait(TimeSpan.FromSeconds(20)));
+            ibt.SpieleAb();
         }
         finally
         {
-            loader.Stop();
-            Environment.SetEnvironmentVariable("PACEMATE_IBT_REPLAY", null);
             loader.OnTelemetryDataReady -= mitschreiben;
-            loader.OnDisconnected -= getrennt;
             TelemetryEventBroker.TelemetryUpdated -= empfangen;
             TelemetryEventBroker.SessionInfoUpdated -= info;
         }
