@@ -89,8 +89,8 @@ public sealed class TelemetryPublisher : IDisposable
             Throttle = d.GetFloat("Throttle", 0),
             Brake = d.GetFloat("Brake", 0),
             Steering = d.GetFloat("SteeringWheelAngle", 0),
-            Lat = d.GetDouble("Lat", 0),
-            Lon = d.GetDouble("Lon", 0),
+            Lat = Position(d, "Lat"),
+            Lon = Position(d, "Lon"),
             Yaw = d.GetFloat("Yaw", 0),
             YawNorth = d.GetFloat("YawNorth", 0),
             SessionTime = d.GetDouble("SessionTime", 0),
@@ -101,6 +101,10 @@ public sealed class TelemetryPublisher : IDisposable
 
         ReferenceDriverData? referenz = Referenz;
         int index = TelemetryUtils.NaechsterIndexNachDistanz(referenz?.LapPoints, live.LapDistPct);
+        // Near the line the nearest point may lie across it, in the other lap; the time delta
+        // takes the reference's first or last point instead, on the sample's side of the line.
+        if (index >= 0 && Math.Abs(referenz!.LapPoints[index].DistancePct - live.LapDistPct) > 0.5f)
+            index = live.LapDistPct < 0.5f ? 0 : referenz.LapPoints.Count - 1;
         ReferencePoint? naechster = index >= 0 ? referenz!.LapPoints[index] : null;
         float delta = naechster != null ? rundenzeit - naechster.TimeSeconds : 0f;
 
@@ -137,5 +141,15 @@ public sealed class TelemetryPublisher : IDisposable
                 Lap = runde,
             },
         };
+    }
+
+    /// <summary>
+    /// Lat/Lon: the sim writes them only into its .ibt files, not into its live memory, where the
+    /// getter throws; 0 then stands for "no position", as the overlays read it.
+    /// </summary>
+    private static double Position(IRacingSdkData d, string name)
+    {
+        try { return d.GetDouble(name, 0); }
+        catch (KeyNotFoundException) { return 0; }
     }
 }

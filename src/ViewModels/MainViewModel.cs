@@ -36,10 +36,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public MainViewModel(Action<string> farbeWaehlen)
     {
         Settings = SettingsManager.Instance.Current;
+        // The recorder subscribes to the session info before the publisher, so it has read a
+        // session's drivers before the publisher's message lets the laps list filter by them.
+        Laps = new LapsViewModel(Settings, OpponentRecorderService.Instance.GetSessionCustIds);
         _publisher = new TelemetryPublisher(Settings, SettingsManager.Instance.SaveDeferred);
         Overlays = OverlayCatalog.Alle.Select(d => new OverlaySettingsViewModel(d, Settings, farbeWaehlen)).ToList();
         Layout = OverlayCatalog.Alle.Select(d => new LayoutItemViewModel(d, Settings)).ToList();
-        Laps = new LapsViewModel(Settings, OpponentRecorderService.Instance.GetSessionCustIds);
         Laps.PropertyChanged += OnLapsChanged;
         TelemetryEventBroker.SessionInfoUpdated += OnSessionInfo;
         AppTexts.Subscribe(OnLanguageChanged);

@@ -6,9 +6,11 @@ namespace PaceMateApp.Tests;
 
 /// <summary>
 /// Writes a small .ibt file to the temp folder (deleted on Dispose): a 2 km circuit driven
-/// for the given lap times, one sample every 0.1 s of SessionTime from <see cref="StartZeit"/>.
-/// Lap 1 starts at the line on pit road (for its first tenth); the file ends one second into
-/// the lap after the last. Each lap has four slow and four fast parts (braking, then throttle).
+/// for the given lap times, one sample every 0.1 s of SessionTime from <see cref="StartZeit"/>
+/// (a lap time off that step crosses the line between two samples). Lap 1 starts at the line on
+/// pit road (for its first tenth); the file ends one second into the lap after the last. Each
+/// lap has four slow and four fast parts (braking, then throttle). Without position the file
+/// has no Lat/Lon, as the sim's live memory.
 /// The header's tick rate only sets how fast a replay plays.
 /// </summary>
 internal sealed class IbtTestDatei : IDisposable
@@ -93,20 +95,21 @@ internal sealed class IbtTestDatei : IDisposable
     /// <summary>SessionTime of the last sample.</summary>
     public double EndZeit { get; }
 
-    public IbtTestDatei(float[] rundenzeiten, int tickRate = 5000)
+    public IbtTestDatei(float[] rundenzeiten, int tickRate = 5000, bool mitPosition = true)
     {
+        var variablen = Variablen.Where(v => mitPosition || v.Name is not ("Lat" or "Lon")).ToArray();
         var proben = new List<Probe>();
-        double beginn = StartZeit;
+        double beginn = 0;
         for (int r = 0; r <= rundenzeiten.Length; r++)
         {
             double dauer = rundenzeiten[Math.Min(r, rundenzeiten.Length - 1)];
             double bis = r < rundenzeiten.Length ? dauer - 1e-6 : 1.0;
-            for (double t = 0; t < bis; t += Schritt)
+            for (double t = Math.Ceiling(beginn / Schritt - 1e-6) * Schritt - beginn; t < bis; t += Schritt)
             {
                 // Lap fraction u + 0.3 sin(8 pi u) / (8 pi): four slow and four fast parts.
                 double u = t / dauer, welle = 8 * Math.PI * u;
                 double pct = u + 0.3 * Math.Sin(welle) / (8 * Math.PI);
-                proben.Add(new Probe(beginn + t, r + 1, t, pct, StreckeMeter / dauer * (1 + 0.3 * Math.Cos(welle)),
+                proben.Add(new Probe(StartZeit + beginn + t, r + 1, t, pct, StreckeMeter / dauer * (1 + 0.3 * Math.Cos(welle)),
                                      -Math.Sin(welle), r == 0 && pct < 0.1));
             }
             beginn += dauer;
@@ -114,18 +117,18 @@ internal sealed class IbtTestDatei : IDisposable
         Datensaetze = proben.Count;
         EndZeit = proben[^1].Zeit;
 
-        int[] stellen = new int[Variablen.Length];
+        int[] stellen = new int[variablen.Length];
         int satzLaenge = 0;
-        for (int v = 0; v < Variablen.Length; v++)
+        for (int v = 0; v < variablen.Length; v++)
         {
             stellen[v] = satzLaenge;
-            satzLaenge += Variablen[v].Anzahl * (Variablen[v].Typ == 1 ? 1 : Variablen[v].Typ == 5 ? 8 : 4);
+            satzLaenge += variablen[v].Anzahl * (variablen[v].Typ == 1 ? 1 : variablen[v].Typ == 5 ? 8 : 4);
         }
         byte[] info = Encoding.Latin1.GetBytes(Yaml.Replace("\r\n", "\n") + "\n\0\0\0\0");
-        int tabelle = 144, infoStelle = tabelle + 144 * Variablen.Length, saetze = infoStelle + info.Length;
+        int tabelle = 144, infoStelle = tabelle + 144 * variablen.Length, saetze = infoStelle + info.Length;
 
         using var w = new BinaryWriter(File.Create(Pfad));
-        foreach (int feld in new[] { 2, 1, tickRate, 1, info.Length, infoStelle, Variablen.Length, tabelle, 1, satzLaenge, 0, 0 })
+        foreach (int feld in new[] { 2, 1, tickRate, 1, info.Length, infoStelle, variablen.Length, tabelle, 1, satzLaenge, 0, 0 })
             w.Write(feld);
         w.Write(Datensaetze);
         w.Write(saetze);
@@ -135,17 +138,17 @@ internal sealed class IbtTestDatei : IDisposable
         w.Write(EndZeit);
         w.Write(rundenzeiten.Length + 1);
         w.Write(Datensaetze);
-        for (int v = 0; v < Variablen.Length; v++)
+        for (int v = 0; v < variablen.Length; v++)
         {
-            foreach (int feld in new[] { Variablen[v].Typ, stellen[v], Variablen[v].Anzahl, 0 }) w.Write(feld);
+            foreach (int feld in new[] { variablen[v].Typ, stellen[v], variablen[v].Anzahl, 0 }) w.Write(feld);
             byte[] name = new byte[128];
-            Encoding.ASCII.GetBytes(Variablen[v].Name).CopyTo(name, 0);
+            Encoding.ASCII.GetBytes(variablen[v].Name).CopyTo(name, 0);
             w.Write(name);
         }
         w.Write(info);
         foreach (Probe p in proben)
         {
-            foreach (var (_, typ, anzahl, wert) in Variablen)
+            foreach (var (_, typ, anzahl, wert) in variablen)
             {
                 for (int i = 0; i < anzahl; i++)
                 {

@@ -23,7 +23,7 @@ public sealed class TelemetryPublisherTests : IDisposable
         Directory.Delete(_ordner, true);
     }
 
-    private sealed record Roh(float Speed, float Pct, float LatAccel, float Fuel, int Lap, float LapTime, bool Box);
+    private sealed record Roh(float Speed, float Pct, float LatAccel, float Fuel, int Lap, float LapTime, bool Box, double Lat, double Lon);
 
     /// <summary>The reference's time at a lap fraction, interpolated between its points.</summary>
     private static float RefZeit(List<ReferencePoint> punkte, float pct)
@@ -34,12 +34,19 @@ public sealed class TelemetryPublisherTests : IDisposable
         return a.TimeSeconds + (b.TimeSeconds - a.TimeSeconds) * (pct - a.DistancePct) / (b.DistancePct - a.DistancePct);
     }
 
-    [Fact]
-    public void VeroeffentlichtJedesSampleMitDeltaZurReferenz()
+    /// <remarks>
+    /// Lap 3 crosses the line between two samples: with position its last sample lies nearer the
+    /// reference's first point, across the line; without it (as live) lap 4's first sample lies
+    /// nearer the reference's last point.
+    /// </remarks>
+    [Theory]
+    [InlineData(true, 30f, 21.05f)]
+    [InlineData(false, 30.01f, 21.08f)]
+    public void VeroeffentlichtJedesSampleMitDeltaZurReferenz(bool mitPosition, float runde1, float runde3)
     {
         // Lap 1 leaves the pits and is ten seconds slower than lap 2, the reference: about one of
         // them is lost before the pit exit.
-        using var ibt = new IbtTestDatei(new[] { 30f, 20f });
+        using var ibt = new IbtTestDatei(new[] { runde1, 20f, runde3 }, mitPosition: mitPosition);
         var referenz = new LapFileService().LoadLapFile(ibt.Pfad, true)!;
         var settings = new AppSettings();
         int gespeichert = 0;
@@ -52,7 +59,7 @@ public sealed class TelemetryPublisherTests : IDisposable
         Action<IRSDKSharper.IRacingSdk> mitschreiben = sdk => roh.Add(new Roh(
             sdk.Data.GetFloat("Speed", 0), sdk.Data.GetFloat("LapDistPct", 0), sdk.Data.GetFloat("LatAccel", 0),
             sdk.Data.GetFloat("FuelLevel", 0), sdk.Data.GetInt("Lap", 0), sdk.Data.GetFloat("LapCurrentLapTime", 0),
-            sdk.Data.GetBool("OnPitRoad", 0)));
+            sdk.Data.GetBool("OnPitRoad", 0), mitPosition ? sdk.Data.GetDouble("Lat", 0) : 0, mitPosition ? sdk.Data.GetDouble("Lon", 0) : 0));
         Action<TelemetryUpdateMessage> empfangen = nachrichten.Add;
         Action<SessionInfoMessage> info = infos.Add;
         loader.OnTelemetryDataReady += mitschreiben;
@@ -81,6 +88,7 @@ public sealed class TelemetryPublisherTests : IDisposable
             Assert.Equal(r.Speed * 3.6f, n.LiveData.SpeedKmh, 3);
             Assert.Equal(r.Pct, n.LiveData.LapDistPct);
             Assert.Equal(r.LatAccel / 9.81f, n.LatG, 3);
+            Assert.Equal((r.Lat, r.Lon), (n.LiveData.Lat, n.LiveData.Lon));
             Assert.Equal((r.Fuel, r.Lap), (n.FuelState.FuelLevel, n.FuelState.Lap));
             Assert.Equal(2000f, n.TrackLength);
             Assert.Same(settings, n.Settings);
