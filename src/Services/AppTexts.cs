@@ -30,9 +30,10 @@ public static class AppTexts
     public static string Get(string key, string fallback) =>
         Application.Current?.TryFindResource(key) as string ?? fallback;
 
-    /// <summary>The text for <paramref name="key"/> with its {0}... placeholders filled.</summary>
-    public static string Format(string key, string fallback, params object?[] args)
+    /// <summary>The text for <paramref name="key"/> with its {0}... placeholders filled; null arguments count as none.</summary>
+    public static string Format(string key, string fallback, params object?[]? args)
     {
+        args ??= [];
         string vorlage = Get(key, fallback);
         try
         {

@@ -83,6 +83,7 @@ namespace PaceMateApp.ViewModels
         public GraphViewModel()
         {
             Settings = SettingsManager.Instance.Current;
+            if (Settings != null) _baseOpacity = Settings.OpacityTelemetry;
             UpdateBrushes();
             ResetBackgroundInternal();
             TelemetryEventBroker.TelemetryUpdated += HandleTelemetryMessage;

@@ -10,12 +10,11 @@ public sealed partial class MetricHeaderViewModel : SettingRowViewModel
     [ObservableProperty] private string _liveColumn = "";
     [ObservableProperty] private string _refColumn  = "";
 
-    public MetricHeaderViewModel(SettingDescriptor d, AppSettings s) : base(d, s) { }
+    public MetricHeaderViewModel(SettingDescriptor d, AppSettings s) : base(d, s) => OnValueChangedExternally();
 
     protected override void OnValueChangedExternally()
     {
-        // Column titles are refreshed here rather than in the constructor, so they stay empty
-        // until the base raises an external change.
+        // Column titles are set when built and refreshed on each external change (a language change).
         LiveColumn = Res("Txt_Live", "Live");
         RefColumn  = Res("Txt_Ref",  "Reference");
     }
