@@ -22,6 +22,7 @@ public sealed class TelemetryPublisher : IDisposable
     private bool _warInBoxengasse;
     private (float Rundenzeit, float Referenzzeit)? _boxenausfahrt;
     private bool _fehlerGemeldet;
+    private bool _ohnePosition;
 
     /// <summary>The reference lap the live lap is compared against; null for none.</summary>
     public ReferenceDriverData? Referenz { get; set; }
@@ -53,6 +54,7 @@ public sealed class TelemetryPublisher : IDisposable
     {
         string? yaml = sdk?.Data?.SessionInfoYaml;
         if (string.IsNullOrEmpty(yaml)) return;
+        _ohnePosition = false;
         TrackInfo? strecke = SessionParser.ParseTrackInfo(yaml);
         if (strecke != null)
         {
@@ -145,11 +147,13 @@ public sealed class TelemetryPublisher : IDisposable
 
     /// <summary>
     /// Lat/Lon: the sim writes them only into its .ibt files, not into its live memory, where the
-    /// getter throws; 0 then stands for "no position", as the overlays read it.
+    /// getter throws; 0 then stands for "no position", as the overlays read it. A miss is kept
+    /// until the next session info (each connection brings one), so live samples do not throw.
     /// </summary>
-    private static double Position(IRacingSdkData d, string name)
+    private double Position(IRacingSdkData d, string name)
     {
+        if (_ohnePosition) return 0;
         try { return d.GetDouble(name, 0); }
-        catch (KeyNotFoundException) { return 0; }
+        catch (KeyNotFoundException) { _ohnePosition = true; return 0; }
     }
 }
