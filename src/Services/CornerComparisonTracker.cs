@@ -72,6 +72,8 @@ namespace PaceMateApp.Services
 			// used to point both fields at the matching new objects.
 			int? sichereAktuelleNummer = gleicheStrecke ? _aktuelle?.Nummer : null;
 			int? sichereLetzteNummer = gleicheStrecke ? Letzte?.Nummer : null;
+			// Saved before the reset so a restored current corner keeps its in-section and exit state.
+			bool alteImAbschnitt = _imAbschnitt, alterExitGesetzt = _eigenerExitGesetzt;
 
 			_quelle = referenz;
 			_exitDistanz = exitDistanzMeter;
@@ -149,7 +151,11 @@ namespace PaceMateApp.Services
 
 				_kurven.Add(neu);
 				if (sichereAktuelleNummer.HasValue && neu.Nummer == sichereAktuelleNummer.Value)
+				{
 					_aktuelle = neu;
+					_imAbschnitt = alteImAbschnitt;
+					_eigenerExitGesetzt = alterExitGesetzt;
+				}
 				if (sichereLetzteNummer.HasValue && neu.Nummer == sichereLetzteNummer.Value)
 					Letzte = neu;
 			}

@@ -269,7 +269,8 @@ namespace PaceMateApp.Services
 			// Geraden-Wert und Ausgangsdelta der vorigen Kurve als Startwerte der neuen
 			double aufgelaufenerRundenversatz = double.NaN;
 			double naechsterStartDelta = double.NaN;
-			if (index >= 0 && index != _aktuellerIndex)
+			// Re-entering the segment last left (the only one on its track) starts it anew too.
+			if (index >= 0 && (index != _aktuellerIndex || !_imAbschnitt))
 			{
 				if (_aktuellerIndex >= 0)
 				{

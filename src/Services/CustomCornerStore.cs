@@ -80,8 +80,8 @@ public static class CustomCornerStore
                 return vorhanden;
         }
 
-        // The file is read outside the lock; two callers may both load it, and the last write to
-        // the cache wins with equal content.
+        // The file is read outside the lock; two callers may both load it, and the first write to
+        // the cache wins, so a set saved meanwhile is not overwritten with what was read.
         CustomCornerSet? satz = null;
         try
         {
@@ -110,7 +110,7 @@ public static class CustomCornerStore
 
         lock (Sperre)
         {
-            Speicher[schluessel] = satz;
+            if (!Speicher.TryAdd(schluessel, satz)) satz = Speicher[schluessel];
         }
         return satz;
     }
@@ -118,19 +118,20 @@ public static class CustomCornerStore
     /// <summary>
     /// Speichert die Gruppen der Strecke <paramref name="satz"/> - ersetzt den
     /// gesamten bisherigen Satz. Ein leerer Satz loescht ihn, und damit faellt
-    /// die Strecke wieder auf die Automatik zurueck.
+    /// die Strecke wieder auf die Automatik zurueck. Liefert, ob die Datei geschrieben wurde.
     /// </summary>
-    public static void Speichere(CustomCornerSet? satz)
+    public static bool Speichere(CustomCornerSet? satz)
     {
         // Same guard as Hole; an invalid track id or length is ignored silently and Revision does
         // not change.
-        if (satz is null || satz.TrackId <= 0 || !(satz.TrackLengthMeters > 100f)) return;
+        if (satz is null || satz.TrackId <= 0 || !(satz.TrackLengthMeters > 100f)) return false;
 
         var schluessel = SchluesselFuer(satz.TrackId, satz.TrackLengthMeters);
         string pfad = PfadFuer(satz.TrackId, satz.TrackLengthMeters);
         // A null result (no valid groups left) turns the save into a delete of the file.
         var bereinigt = Bereinige(satz);
 
+        bool geschrieben = true;
         try
         {
             if (bereinigt is null)
@@ -146,6 +147,7 @@ public static class CustomCornerStore
         catch (Exception ex)
         {
             Log.Error("[CustomCorners] Gruppen konnten nicht gespeichert werden.", ex);
+            geschrieben = false;
         }
 
         // The cache and Revision are updated even if the file write failed, so the session keeps
@@ -158,6 +160,7 @@ public static class CustomCornerStore
 
         Log.Info($"[CustomCorners] Strecke {satz.TrackId}: {bereinigt?.Groups.Count ?? 0} " +
                  $"benutzerdefinierte Gruppe(n), Revision {Revision}.");
+        return geschrieben;
     }
 
     /// <summary>
@@ -189,8 +192,9 @@ public static class CustomCornerStore
         var kopie = quelle.Clone();
         kopie.TrackId = nachId;
         kopie.TrackLengthMeters = nachLaenge;
-        // Saving before deleting means a failure in between leaves both copies rather than none.
-        Speichere(kopie);
+        // Saving before deleting means a failure in between leaves both copies rather than none;
+        // a target that could not be written keeps the source.
+        if (!Speichere(kopie)) return false;
         Loesche(vonId, vonLaenge);
 
         Log.Info($"[CustomCorners] {kopie.Groups.Count} Gruppe(n) von Strecke {vonId} " +

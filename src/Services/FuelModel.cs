@@ -133,6 +133,9 @@ namespace PaceMateApp.Services
             else if (_lastSample == null)
             {
                 StartNewLap(sample);
+                // Joined after the line (started or reset mid-lap): the lap still calibrates, as
+                // an off-track lap does, but gives no profile.
+                _sawOffTrackThisLap = MathF.Round(sample.LapDistPct * Resolution) > 0;
             }
 
             Accumulate(sample);

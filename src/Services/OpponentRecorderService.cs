@@ -77,7 +77,7 @@ namespace PaceMateApp.Services
             return ids;
         }
 
-        /// <summary>Belegt die pro-Slot-Maske fuer den optionalen Klassen-Filter (RecordOnlySameCarClass) anhand der aktuellen Fahrerzuordnung neu und verwirft alle offenen Puffer.</summary>
+        /// <summary>Belegt die pro-Slot-Maske fuer den optionalen Klassen-Filter (RecordOnlySameCarClass) anhand der aktuellen Fahrerzuordnung neu und verwirft die offenen Puffer ausgeschlossener oder neu besetzter Slots.</summary>
         private void RebuildSlotFilter(int playerCarIdx)
         {
             // A missing settings object counts as the filter being switched on.
@@ -102,9 +102,21 @@ namespace PaceMateApp.Services
 
             lock (_buffers)
             {
-                // Buffers are cleared because their slots may now belong to other drivers, or be
-                // excluded by the filter.
-                _buffers.Clear();
+                // Only buffers whose slot is now excluded by the filter, or now belongs to another
+                // driver, are dropped; the others go on with their lap.
+                foreach (var (idx, buf) in _buffers.ToList())
+                {
+                    if (!_recordSlot[idx] || buf.CustId != CustIdVon(idx)) _buffers.Remove(idx);
+                }
+            }
+        }
+
+        /// <summary>CustID of the slot's driver, 0 when the slot has none.</summary>
+        private long CustIdVon(int carIdx)
+        {
+            lock (_driversByCarIdx)
+            {
+                return _driversByCarIdx.TryGetValue(carIdx, out SessionDriverInfo driver) ? driver.CustId : 0;
             }
         }
 
@@ -221,14 +233,14 @@ namespace PaceMateApp.Services
                         if (distPct < 0f || distPct > 1.0001f) continue;
                         if (!_buffers.TryGetValue(idx, out var buf))
                         {
-                            buf = new OpponentBuffer { LapNum = lap };
+                            buf = new OpponentBuffer { LapNum = lap, CustId = CustIdVon(idx) };
                             _buffers[idx] = buf;
                         }
 
                         if (lap != buf.LapNum)
                         {
                             FinalizeAndSave(idx, buf);
-                            buf = new OpponentBuffer { LapNum = lap };
+                            buf = new OpponentBuffer { LapNum = lap, CustId = CustIdVon(idx) };
                             _buffers[idx] = buf;
                         }
                         if (buf.Aufgegeben) continue;
@@ -341,6 +353,8 @@ namespace PaceMateApp.Services
             /// with the current lap.
             /// </summary>
             public int LapNum = int.MinValue;
+            /// <summary>CustID of the slot's driver when the lap began.</summary>
+            public long CustId;
             public readonly List<(double, float)> Points = new();
         }
     }

@@ -198,6 +198,9 @@ namespace PaceMateApp.Services
         {
             try
             {
+                // Cleared before the state is read, so a change made meanwhile stays pending for
+                // the next Flush.
+                _aenderungOffen = false;
                 var options = new JsonSerializerOptions
                 {
                     WriteIndented = true
@@ -223,7 +226,6 @@ namespace PaceMateApp.Services
                     File.Replace(TempPath, SettingsPath, BackupPath, ignoreMetadataErrors: true);
                 else
                     File.Move(TempPath, SettingsPath);
-                _aenderungOffen = false;
             }
             catch (Exception ex)
             {

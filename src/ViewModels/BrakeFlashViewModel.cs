@@ -127,6 +127,8 @@ public partial class BrakeFlashViewModel : ObservableObject, IDisposable
                 _baseOpacity = message.Settings.OpacityBrakeFlash; 
                 WindowOpacity = message.Settings.OpacityBrakeFlash;
                 UpdateColors(message.Settings);
+                // A tick between the change and this update drew with the old colours.
+                _forceNextDisplay = true;
             });
         }
     }

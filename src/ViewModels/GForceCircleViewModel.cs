@@ -75,6 +75,15 @@ public partial class GForceCircleViewModel : ObservableObject, IDisposable
                 ResetBackgroundInternal();
             });
         }
+        else if (message.PropertyName == nameof(AppSettings.MaxLateralG))
+        {
+            Application.Current.Dispatcher.BeginInvoke(() =>
+            {
+                _currentMaxG = message.Settings.MaxLateralG > 0 ? message.Settings.MaxLateralG : 5f;
+                // New scale: the rings are rebuilt and the trace drawn at the old one cleared.
+                HandleResize();
+            });
+        }
     }
 
     private static int GetClosestIbtIndex(double targetTime, System.Collections.Generic.List<ReferencePoint> list)

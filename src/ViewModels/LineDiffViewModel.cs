@@ -433,7 +433,9 @@ namespace PaceMateApp.ViewModels
             int refIndex = FindeSpatialRefIndex(liveLat, liveLon, _lastTrackRefBlock);
             if (refIndex < 0) return;
 
-            PaceMateApp.Models.ReferencePoint refPoint = _lastTrackRefBlock.LapPoints[refIndex];
+            // The background build below uses this list, not the field a newer block may replace.
+            var refLapPoints = _lastTrackRefBlock.LapPoints;
+            PaceMateApp.Models.ReferencePoint refPoint = refLapPoints[refIndex];
 
             // 3. Live-Position in das Fahrzeug-Koordinatensystem der Referenz drehen.
             const double deg2rad = Math.PI / 180.0;
@@ -483,7 +485,7 @@ namespace PaceMateApp.ViewModels
                 // frozen for the same reason.
                 Task.Run(() =>
                 {
-                    StreamGeometry newRefPts = BuildRotatedFollowLine(_lastTrackRefBlock.LapPoints, refIndex, refPoint.Lat, refPoint.Lon, cosRefLat, R, refYaw, scale, cx, cy);
+                    StreamGeometry newRefPts = BuildRotatedFollowLine(refLapPoints, refIndex, refPoint.Lat, refPoint.Lon, cosRefLat, R, refYaw, scale, cx, cy);
                     StreamGeometry newLivePts;
                     if (hasLiveLine)
                     {

@@ -80,13 +80,13 @@ namespace PaceMateApp.ViewModels
             Settings = message.Settings; // CRITICAL: Get replaced model instance
             if (message.PropertyName == "OpacitySpeedDiff")
             {
-                _forceNextDisplay = true;
-                // Opacity changes must reach the brush on the UI thread; the forced flag makes the
-                // next telemetry update repaint with the new alpha.
+                // Opacity changes must reach the brush on the UI thread; the forced flag, set after
+                // the reset, makes the next telemetry update repaint with the new alpha.
                 Application.Current.Dispatcher.BeginInvoke(() =>
                 {
                     _baseOpacity = message.Settings.OpacitySpeedDiff;
                     ResetBackgroundInternal();
+                    _forceNextDisplay = true;
                 });
             }
         }

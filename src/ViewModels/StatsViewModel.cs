@@ -311,8 +311,8 @@ namespace PaceMateApp.ViewModels
         {
             MyGearText = FormatGear(s.MyGear);
             string fmR = FormatGear(s.RefGear);
-            // A reference gear that formats as "0" or "-" is shown as "-".
-            ProGearText = (fmR != "0" && fmR != "-") ? fmR : "-";
+            // A reference gear of 0 (no reference point), which formats as "N", is shown as "-".
+            ProGearText = (fmR != "N" && fmR != "-") ? fmR : "-";
 
             MyMaxSpeedText = s.MyMax.ToString();
             RefMaxSpeedText = s.RefMax.ToString();

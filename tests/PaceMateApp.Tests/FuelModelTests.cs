@@ -12,9 +12,9 @@ public class FuelModelTests
     /// Drives one lap of 100 one-second samples that burn <paramref name="liter"/> evenly; the
     /// sim's use figure is in its own unit (here twice the true rate), which the model calibrates.
     /// </summary>
-    private static void FahreRunde(FuelModel model, int lap, float liter, ref float tank, ref double zeit, bool box = false)
+    private static void FahreRunde(FuelModel model, int lap, float liter, ref float tank, ref double zeit, bool box = false, int ab = 0)
     {
-        for (int i = 0; i < Schritte; i++)
+        for (int i = ab; i < Schritte; i++)
         {
             model.Update(new FuelSample
             {
@@ -63,7 +63,7 @@ public class FuelModelTests
     }
 
     [Fact]
-    public void BoxenrundeUndNachtankenGebenKeinProfil()
+    public void BoxenrundeNachtankenUndAngefangeneRundeGebenKeinProfil()
     {
         var model = new FuelModel();
         float tank = 40f; double zeit = 0;
@@ -74,6 +74,12 @@ public class FuelModelTests
         FahreRunde(model, 2, 2.0f, ref tank, ref zeit);
         Abschluss(model, 3, tank + 20f, zeit); // refuelled across the line
         Assert.Null(model.LastLapProfile);
+
+        // Started halfway round the lap: that half lap is no lap.
+        var spaet = new FuelModel();
+        FahreRunde(spaet, 1, 2.0f, ref tank, ref zeit, ab: Schritte / 2);
+        Abschluss(spaet, 2, tank, zeit);
+        Assert.Null(spaet.LastLapProfile);
     }
 
     [Fact]

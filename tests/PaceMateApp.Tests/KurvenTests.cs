@@ -136,6 +136,35 @@ public sealed class KurvenTests : IDisposable
         }
     }
 
+    [Fact]
+    public void EineEinzigeKurveWirdJedeRundeNeuGemessen()
+    {
+        var referenz = Strecke.Referenz(9104, "Einkurvenring");
+        // One group over all four corners leaves a single corner.
+        CustomCornerStore.Speichere(new CustomCornerSet
+        {
+            TrackId = 9104, TrackLengthMeters = Strecke.Laenge,
+            Groups = { new CustomCornerGroup { StartPct = Strecke.BogenStart[0], EndPct = Strecke.BogenEnde[3] } },
+        });
+        var delta = new CornerDeltaTracker();
+        // Lap 1 is 15 % slower through the arc of corner 1, lap 2 drives as the reference.
+        var runden = new[] { Strecke.LiveRunde(p => p >= Strecke.BogenStart[0] && p < Strecke.BogenEnde[0] ? 0.85 : 1.0), Strecke.LiveRunde(_ => 1.0) };
+        var verlust = new double[2];
+        for (int r = 0; r < 2; r++)
+        {
+            foreach (var f in runden[r])
+            {
+                Assert.True(delta.StelleKurvenSicher(referenz, 40f, nurBremskurven: true));
+                delta.Update(f.Pct, f.SpeedKmh, f.Meter + r * Strecke.Laenge, f.Delta, f.Bremse);
+            }
+            Assert.Equal(1, delta.Letzte!.Nummer);
+            verlust[r] = delta.Letzte.EntryApex + delta.Letzte.ApexExit;
+        }
+
+        Assert.InRange(verlust[0], 0.2, 0.5);
+        Assert.Equal(0, verlust[1], 0.02);
+    }
+
     private static TelemetryUpdateMessage Nachricht(ReferenceDriverData? referenz, float pct, float gas = 1f) => new()
     {
         RefData = referenz!, TrackLength = Strecke.Laenge,
@@ -194,5 +223,17 @@ public sealed class KurvenTests : IDisposable
         Assert.Equal(4712, TrackRegistry.Finde("Testring (GP)", 0f)!.TrackId);
         Assert.Null(CustomCornerStore.Hole(ersatz.TrackId, 1980f));
         Assert.Equal(0.2f, CustomCornerStore.Hole(4711, 1977f)!.Groups.Single().StartPct);
+
+        // Where the real id's file cannot be written, the groups stay with the substitute id.
+        var zweiter = TrackRegistry.MerkeAusName("Zweitring", 2400f)!;
+        CustomCornerStore.Speichere(new CustomCornerSet
+        {
+            TrackId = zweiter.TrackId, TrackLengthMeters = 2400f,
+            Groups = { new CustomCornerGroup { StartPct = 0.3f, EndPct = 0.5f } },
+        });
+        Directory.CreateDirectory(Path.Combine(_ordner, "custom_4713_2400.json"));
+        TrackRegistry.Merke(4713, "zweitring", "Zweitring", "", 2400f);
+        CustomCornerStore.LeereZwischenspeicher();   // read back from the files
+        Assert.Equal(0.3f, CustomCornerStore.Hole(zweiter.TrackId, 2400f)!.Groups.Single().StartPct);
     }
 }
