@@ -162,9 +162,9 @@ namespace PaceMateApp.Services
         private void Accumulate(PaceMateApp.Models.FuelSample sample)
         {
             _sawPitThisLap |= sample.OnPitRoad;
-            // Any surface value other than 3 marks the lap as off-track for the profile, but not
-            // for calibration.
-            _sawOffTrackThisLap |= sample.PlayerTrackSurface != 3; // Nicht auf der Strecke.
+            // Any surface value other than OnTrack marks the lap as off-track for the profile, but
+            // not for calibration.
+            _sawOffTrackThisLap |= sample.PlayerTrackSurface != TrackSurface.OnTrack; // Nicht auf der Strecke.
 
             double dtSec = sample.SessionTime - _lastAccumTime;
             _lastAccumTime = sample.SessionTime;
@@ -285,8 +285,7 @@ namespace PaceMateApp.Services
             if (_recentProfiles.Count == 0) return null;
             // With a single lap the stored profile itself is returned rather than a copy.
             if (_recentProfiles.Count == 1) return _recentProfiles.Peek();
-            // 201 equals Resolution + 1.
-            var sum = new float[201];
+            var sum = new float[Resolution + 1];
             foreach (var p in _recentProfiles)
                 for (int i = 0; i <= Resolution; i++)
                     sum[i] += p.CumulativeLiters[i];

@@ -11,7 +11,7 @@ namespace PaceMateApp.Services;
 public static class OverlayCatalog
 {
     private static SettingDescriptor Deckkraft(string property) =>
-        new() { Kind = SettingKind.Slider, PropertyName = property, LabelKey = "Txt_SetOpacity", Min = 0.2, Max = 1.0, Step = 0.05, Format = "0%" };
+        new() { Kind = SettingKind.Slider, PropertyName = property, LabelKey = "Txt_SetOpacity", Min = SettingsManager.MinDeckkraft, Max = 1.0, Step = 0.05, Format = "0%" };
 
     private static SettingDescriptor Regler(string property, string labelKey, double min, double max, double step, string format, string unit = "") =>
         new() { Kind = SettingKind.Slider, PropertyName = property, LabelKey = labelKey, Min = min, Max = max, Step = step, Format = format, Unit = unit };
