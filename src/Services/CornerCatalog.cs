@@ -325,14 +325,14 @@ namespace PaceMateApp.Services
                     // the brake threshold and minimum distance, so the search window is the same
                     // as in the first pass.
                     UntersucheBremsung(lap, firstIdx, lastIdx, vorlaufGepr, trackLengthMeters, touch,
-                        out bool steuert, out _, out int steuerLauf, out int steuerEnde);
-                    kurve.HasUnmeasuredBraking = steuert;
-                    if (steuert)
+                        out bool leicht, out _, out int leichtZoneAnfang, out int leichtZoneEnde);
+                    kurve.HasUnmeasuredBraking = leicht;
+                    if (leicht)
                     {
                         // The braking start stays NaN in this case; only the zone bounds are
                         // filled from the light braking.
-                        kurve.BrakeZoneStartPct = steuerLauf >= 0 ? lap[steuerLauf].DistancePct : float.NaN;
-                        kurve.BrakeZoneEndPct = steuerEnde >= 0 ? lap[steuerEnde].DistancePct : float.NaN;
+                        kurve.BrakeZoneStartPct = leichtZoneAnfang >= 0 ? lap[leichtZoneAnfang].DistancePct : float.NaN;
+                        kurve.BrakeZoneEndPct = leichtZoneEnde >= 0 ? lap[leichtZoneEnde].DistancePct : float.NaN;
                     }
                 }
             }
@@ -376,7 +376,7 @@ namespace PaceMateApp.Services
                 return;
 
             // 1) Suchanfang: zurueckgehen, bis die Vorlaufstrecke gedeckt ist
-            int touchIdx = einlenkIdx;
+            int suchAnfangIdx = einlenkIdx;
             float vorlauf = 0f;
             // The loop is bounded by the point count so it ends even if the recorded steps never
             // reach the approach distance.
@@ -395,10 +395,10 @@ namespace PaceMateApp.Services
                 if (schritt > trackLength * 0.5f)
                     break;
                 vorlauf += schritt;
-                touchIdx = vorher;
+                suchAnfangIdx = vorher;
             }
             // 2) Strecke (Punkte) vom Suchanfang bis zum Ende
-            int strecke = endeIdx - touchIdx;
+            int strecke = endeIdx - suchAnfangIdx;
             if (strecke < 0)
                 strecke += anzahl;
 
@@ -410,11 +410,11 @@ namespace PaceMateApp.Services
             // This stays true until the walk reaches the turn-in index. A run that starts before
             // that index is a braking start ahead of the corner.
             bool vorEinlenker = true;
-            bool lauf_vor_touch = false;
+            bool laufVorEinlenker = false;
 
             for (int i = 0; i <= strecke; i++)
             {
-                int idx = touchIdx + i;
+                int idx = suchAnfangIdx + i;
                 if (idx >= anzahl)
                     idx -= anzahl;
                 if (idx == einlenkIdx)
@@ -434,7 +434,7 @@ namespace PaceMateApp.Services
                         laufAktiv = true;
                         laufStart = idx;
                         laufLaenge = 0f;
-                        lauf_vor_touch = vorEinlenker;
+                        laufVorEinlenker = vorEinlenker;
                     }
                     laufLaenge += schritt;
                     luecke = 0f;
@@ -454,7 +454,7 @@ namespace PaceMateApp.Services
                             hatBremszone = true;
                             zonenBeginn = laufStart;
                             zonenEnde = SucheZonenEnde(lap, laufStart, endeIdx, trackLength, o);
-                            if (lauf_vor_touch)
+                            if (laufVorEinlenker)
                                 bremsBeginn = laufStart;
                             // Only the first run that is long enough is reported; later braking in
                             // the section is ignored.
@@ -472,7 +472,7 @@ namespace PaceMateApp.Services
                 hatBremszone = true;
                 zonenBeginn = laufStart;
                 zonenEnde = SucheZonenEnde(lap, laufStart, endeIdx, trackLength, o);
-                if (lauf_vor_touch)
+                if (laufVorEinlenker)
                     bremsBeginn = laufStart;
             }
         }
