@@ -267,7 +267,7 @@ namespace PaceMateApp.Services
 			int index = FindeKurveIndex(lapDistPct);
 
 			// Geraden-Wert und Ausgangsdelta der vorigen Kurve als Startwerte der neuen
-			double aufgelaufenerRundenversatz = double.NaN;
+			double vorigerGeradenWert = double.NaN;
 			double naechsterStartDelta = double.NaN;
 			// Re-entering the segment last left (the only one on its track) starts it anew too.
 			if (index >= 0 && (index != _aktuellerIndex || !_imAbschnitt))
@@ -291,7 +291,7 @@ namespace PaceMateApp.Services
 					}
 					akt.Vollstaendig = true;
 					Letzte = akt;
-					aufgelaufenerRundenversatz = akt.ExitEntry;
+					vorigerGeradenWert = akt.ExitEntry;
 					// The next segment gets a straight base only if an exit was set. The value is
 					// NaN if no previous segment was active.
 					naechsterStartDelta = akt.ExitGesetzt ? akt.DeltaExit : double.NaN;
@@ -312,7 +312,7 @@ namespace PaceMateApp.Services
 				neu.ApexExit = 0;
 				// Shows the previous straight value until the entry is anchored. It is NaN on the
 				// first segment after a reset.
-				neu.ExitEntry = aufgelaufenerRundenversatz;
+				neu.ExitEntry = vorigerGeradenWert;
 				_imAbschnitt = true;
 			}
 			else if (index < 0)

@@ -299,7 +299,7 @@ public static class CustomCornerStore
 
         var zugeordnet = Zuordnung(result, satz);
 
-        var einander = new List<CornerSegment>(result.Count);
+        var zusammengefasst = new List<CornerSegment>(result.Count);
         int letzteGruppe = -1;
         for (int i = 0; i < result.Count; i++)
         {
@@ -307,10 +307,10 @@ public static class CustomCornerStore
             int g = zugeordnet[i];
             // Only consecutive corners of the same group merge; a corner of another group or none
             // in between starts a new corner even if the group comes back.
-            if (g >= 0 && g == letzteGruppe && einander.Count > 0)
+            if (g >= 0 && g == letzteGruppe && zusammengefasst.Count > 0)
             {
                 // Zwei Kurven derselben Gruppe: ihr Segment wird zu einer Kurve.
-                var vorher = einander[^1];
+                var vorher = zusammengefasst[^1];
                 float luecke = (b.StartPct - vorher.EndPct) * trackLengthMeters;
                 // A negative gap means the pair crosses the finish line; adding one lap length
                 // makes it positive, e.g. -0.01 on 5000 m gives 4950 m.
@@ -320,13 +320,13 @@ public static class CustomCornerStore
             else
             {
                 if (g >= 0) b.IstBenutzerdefiniert = true;
-                einander.Add(b);
+                zusammengefasst.Add(b);
                 // Ungrouped corners set letzteGruppe to -1, and the g >= 0 check keeps them from
                 // ever merging.
                 letzteGruppe = g;
             }
         }
-        return einander;
+        return zusammengefasst;
     }
 
     /// <summary>Fuer die Tests.</summary>
