@@ -319,16 +319,16 @@ namespace PaceMateApp.Services
         private PaceMateApp.Models.FuelProfile? TargetIntern(float targetLitersPerLap)
         {
             if (targetLitersPerLap <= 0f) return null;
-            var average5Fb = Average5Intern();
-            if (average5Fb == null || average5Fb.TotalLiters <= 0f)
+            var average5 = Average5Intern();
+            if (average5 == null || average5.TotalLiters <= 0f)
                 return null;
 
             // Scales the whole curve, e.g. average 2.5 l and target 2.0 l gives factor 0.8 at
             // every point.
-            float factor = targetLitersPerLap / average5Fb.TotalLiters;
-            var cumulative = new float[average5Fb.CumulativeLiters.Length];
+            float factor = targetLitersPerLap / average5.TotalLiters;
+            var cumulative = new float[average5.CumulativeLiters.Length];
             for (int i = 0; i < cumulative.Length; i++)
-                cumulative[i] = average5Fb.CumulativeLiters[i] * factor;
+                cumulative[i] = average5.CumulativeLiters[i] * factor;
 
             return new PaceMateApp.Models.FuelProfile(cumulative);
         }
@@ -387,22 +387,22 @@ namespace PaceMateApp.Services
             // the value stays in raw units.
             float rawSoFarCal   = _rawSoFar * _calibration; // unkalibriert -> kalibriert
 
-            float referenz_at_current = referenz.Interpolate(currentLapPct);
-            float referenz_total       = referenz.TotalLiters;
+            float referenzAtCurrent = referenz.Interpolate(currentLapPct);
+            float referenzTotal     = referenz.TotalLiters;
 
             // Used so far plus the reference's remaining use from here, e.g. 1.2 l + (2.6 - 1.0) =
             // 2.8 l.
-            float predicted = rawSoFarCal + (referenz_total - referenz_at_current);
+            float predicted = rawSoFarCal + (referenzTotal - referenzAtCurrent);
 
             // Differenz der mit dem Tankinhalt moeglichen Runden: Vorhersage vs. Referenz.
             float deltaLaps = 0f;
-            if (currentFuelLevel > 0f && predicted > RawEpsilon && referenz_total > RawEpsilon)
+            if (currentFuelLevel > 0f && predicted > RawEpsilon && referenzTotal > RawEpsilon)
             {
                 // Laps possible with current fuel at the predicted rate minus at the reference
                 // rate; 14 l, 2.8 vs 2.6 gives 5.0 - 5.38 = -0.38 laps.
-                float verMoeglichkeit_an = currentFuelLevel / predicted;
-                float fuelnOnRef = currentFuelLevel / referenz_total;
-                deltaLaps = verMoeglichkeit_an - fuelnOnRef;
+                float lapsAtPredicted = currentFuelLevel / predicted;
+                float lapsAtReference = currentFuelLevel / referenzTotal;
+                deltaLaps = lapsAtPredicted - lapsAtReference;
             }
 
             return new PaceMateApp.Models.FuelPrediction
@@ -410,8 +410,8 @@ namespace PaceMateApp.Services
                 HasReference          = true,
                 IsCalibrated          = _isCalibrated,
                 PredictedLitersPerLap = predicted,
-                ReferenceLitersPerLap = referenz_total,
-                DeltaLiters           = predicted - referenz_total,
+                ReferenceLitersPerLap = referenzTotal,
+                DeltaLiters           = predicted - referenzTotal,
                 DeltaLaps             = deltaLaps,
             };
         }
