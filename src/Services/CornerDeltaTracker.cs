@@ -108,7 +108,7 @@ namespace PaceMateApp.Services
 				Math.Abs(_quelle.TotalTrackLength - referenz.TotalTrackLength) < 1f &&
 				_revision == CornerSource.Revision;
 			var alteKurven = gleicheStrecke ? _kurven : null;
-			int? sichereAktuelleNummer = gleicheStrecke && _aktuellerIndex >= 0 ? _kurven[_aktuellerIndex].Nummer : (int?)null;
+			int? sichereAktuelleNummer = gleicheStrecke && _aktuellerIndex >= 0 ? _kurven[_aktuellerIndex].Nummer : null;
 			int? sichereLetzteNummer = gleicheStrecke ? Letzte?.Nummer : null;
 			// Saved before the reset so a restored current segment keeps its in-section state.
 			bool alteImAbschnitt = _imAbschnitt;

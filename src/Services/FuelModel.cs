@@ -340,7 +340,7 @@ namespace PaceMateApp.Services
             PaceMateApp.Models.FuelReferenceMode mode,
             float? targetLitersPerLap)
         {
-            var referenz = mode switch
+            return mode switch
             {
                 PaceMateApp.Models.FuelReferenceMode.LastLap => _lastLapProfile,
                 PaceMateApp.Models.FuelReferenceMode.Average5 => Average5Intern(),
@@ -350,7 +350,6 @@ namespace PaceMateApp.Services
                         : null,
                 _ => null,
             };
-            return referenz;
         }
 
         /// <summary>
