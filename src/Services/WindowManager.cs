@@ -12,7 +12,7 @@ namespace PaceMateApp.Services
         private static readonly Lazy<WindowManager> _lazy = new Lazy<WindowManager>(() => new WindowManager());
         public static WindowManager Instance => _lazy.Value;
 
-        // Key is (Window type, slot): allows several instances of the same window type (e.g. multi-lap windows).
+        // Key is (Window type, slot): allows several instances of the same window type (e.g. the second brake windows).
         // slot = 0 is the default for all standard windows.
         private readonly Dictionary<(Type type, int slot), Window> _openWindows = new();
 
