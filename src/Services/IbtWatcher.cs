@@ -120,7 +120,7 @@ namespace PaceMateApp.Services
             if (_rangeCache.Count > 100)
             {
                 var lebend = new HashSet<string>(kandidaten.Select(f => f.FullName), StringComparer.OrdinalIgnoreCase);
-                foreach (string remove in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(_rangeCache.Keys, k => !lebend.Contains(k))))
+                foreach (string remove in _rangeCache.Keys.Where(k => !lebend.Contains(k)).ToList())
                     _rangeCache.Remove(remove);
             }
             return null;
