@@ -201,7 +201,6 @@ public partial class BrakeFlashViewModel : ObservableObject, IDisposable
         float currentRefBrake = msg.ClosestRefPoint?.Brake ?? 0f;
         float currentRefThrottle = msg.ClosestRefPoint?.Throttle ?? 0f;
 
-        // === REPLAY-SYNC-OVERRIDE ===
         // Unter Replay kommen die Live-Werte aus der geladenen .ibt zur aktuellen Session-Zeit,
         // die Referenzwerte aus der Referenzrunde an derselben Streckenposition.
         var ibtPoints = MyIbtData?.LapPoints;
@@ -234,7 +233,6 @@ public partial class BrakeFlashViewModel : ObservableObject, IDisposable
                 }
             }
         }
-        // ============================
 
         // Hintergrundfarbe (Warnstufe) bestimmen
         SolidColorBrush backgroundToSet = BestimmeHintergrund(msg, refLap, settings, liveBrake, liveSpeed, livePct);

@@ -9,7 +9,7 @@ using PaceMateApp.Services;
 namespace PaceMateApp.ViewModels
 {
     /// <summary>
-    /// ADR-0024: Eine Overlay-Adapter-VM fuer eine Position im Layout-Editor. <c>X/Y/Width/Height</c> spiegeln je einen
+    /// Eine Overlay-Adapter-VM fuer eine Position im Layout-Editor. <c>X/Y/Width/Height</c> spiegeln je einen
     /// Geometrie-Satz (<c>…T/…L/…W/…H</c>) der AppSettings; Aenderungen dieser Einstellungen werden ueber
     /// PropertyChanged an die Anzeige weitergereicht.
     /// </summary>
@@ -103,7 +103,7 @@ namespace PaceMateApp.ViewModels
             catch (Exception ex) { Log.Debug($"[LayoutItem] {p.Name} schreiben: {ex.Message}"); }
         }
 
-        /// <summary>ADR-0024: Lokalisierte Anzeige + "an-/aus"-Snapshot nach UI-Sprachwechsel.</summary>
+        /// <summary>Lokalisierte Anzeige + "an-/aus"-Snapshot nach UI-Sprachwechsel.</summary>
         public void Refresh()
         {
             // Falls back to Descriptor.Key when there is no name key, no running Application, or

@@ -95,7 +95,7 @@ namespace PaceMateApp.ViewModels
             this.UpdateBrushes();
             this.RecalculateAsphalt();
             
-            // Message-Channel Abonnements (KEIN TelemetryManager!)
+            // Message-Channel Abonnements
             PaceMateApp.Models.TelemetryEventBroker.TelemetryUpdated += HandleTelemetryMessage;
             PaceMateApp.Models.TelemetryEventBroker.SettingsChanged += HandleSettingsMessage;
             PaceMateApp.Models.TelemetryEventBroker.SessionInfoUpdated += HandleSessionInfoMessage;

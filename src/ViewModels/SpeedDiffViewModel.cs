@@ -77,7 +77,7 @@ namespace PaceMateApp.ViewModels
         private void OnSettingsChanged(SettingsChangedMessage? message)
         {
             if (message?.Settings == null) return;
-            Settings = message.Settings; // CRITICAL: Get replaced model instance
+            Settings = message.Settings; // Get replaced model instance
             if (message.PropertyName == "OpacitySpeedDiff")
             {
                 // Opacity changes must reach the brush on the UI thread; the forced flag, set after
@@ -120,7 +120,6 @@ namespace PaceMateApp.ViewModels
                     if (Math.Abs(ibtNow.SessionTime - _currentLiveSessionTime) < 5.0)
                     {
                         liveSpeed = ibtNow.SpeedKmh;
-                        // ### Distanzkorrektur ###
                         if (message.RefData?.LapPoints is { Count: > 0 })
                         {
                             // The reference speed is matched by track position of the recorded
@@ -132,7 +131,6 @@ namespace PaceMateApp.ViewModels
                                 refSpeed = message.RefData.LapPoints[closestRefIndexByDist].SpeedKmh;
                             }
                         }
-                        // ### Ende Distanzkorrektur ###
                     }
                 }
             }

@@ -151,9 +151,6 @@ namespace PaceMateApp.ViewModels
             BackgroundBrush = BrushCache.Frozen(col);
         }
 
-        // --------------------------------------------------------
-        // TELEMETRIE-GETRIEBENER TICK (Kern)
-        // --------------------------------------------------------
         private void HandleTelemetryMessage(TelemetryUpdateMessage message)
         {
             if (message == null || message.LiveData == null) return;
