@@ -24,7 +24,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
     [ObservableProperty] private SolidColorBrush _steerLiveBrush = Brushes.DeepSkyBlue;
     [ObservableProperty] private SolidColorBrush _steerRefBrush = Brushes.White;
         
-    // 🔥 Die gerenderten Pfade
+    // Die gerenderten Pfade
     [ObservableProperty] private Geometry _steerRefGeometry = new StreamGeometry();
     [ObservableProperty] private Geometry _steerLiveGeometry = new StreamGeometry();
 
@@ -90,10 +90,8 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
     private static int GetClosestRefIndexByDist(float targetDistPct, List<ReferencePoint> list)
         => TelemetryUtils.NaechsterIndexNachDistanz(list, targetDistPct);
 
-    // =============================================================
-    //  🔥 BINÄRE SUCHE: Findet sofort den ersten Index in der Liste, 
-    //     der links vom sichtbaren Bildschirmrand liegt (O(log N)).
-    // =============================================================
+    // Binäre Suche: findet den ersten Index in der Liste,
+    // der links vom sichtbaren Bildschirmrand liegt (O(log N)).
     private static int FindStartIndexByDistance(List<ReferencePoint> source, float targetDistPct)
     {
         // Distances outside 0..1 clamp to the first or last index. Returns the first index whose
@@ -185,7 +183,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
         _isReplayActive = message.IsReplayPlaying;
         _currentLiveSessionTime = message.LiveData.SessionTime;
 
-        // 🔥 STRIKTE TRENNUNG: Hybrid-Sync nutzt ausschließlich die Disk-aufgezeichnete Liste.
+        // Der Replay-Abgleich nutzt ausschließlich die auf Disk aufgezeichnete Liste.
         List<ReferencePoint>? myLapPoints = MyIbtData?.LapPoints;
 
         float currentDist = d.LapDistPct;
@@ -250,7 +248,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
                 }
 
 
-                // 🔥 SPRUNG-DETEKTOR: Räumt den Live-Buffer zwingend frei, wenn der Sprung-Event des Replays getriggert wurde!
+                // Räumt den Live-Buffer frei, wenn der Sprung-Event des Replays getriggert wurde.
                 if (_lastDistPct >= 0)
                 {
                     // A drop of more than half a lap in LapDistPct is read as crossing the
@@ -277,7 +275,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
                 // Das kontinuierliche Blatt-X für das aktuelle GPS-Sample
                 currentContinuous = _lapCount + currentDist;
 
-                // 🔥 LAP-CROSS WRAP: Erkennt Überspringer bei High-Speed Formelautos, 
+                // Erkennt Überspringer bei High-Speed Formelautos, 
                 // sobald die Kontinuitätsgrenze von Runde 0 nach Runde 1 überschritten wird.
                 if (!_isReplayActive && _lastContinuousX != float.MinValue)
                 {
@@ -293,7 +291,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
                 }
                 _lastContinuousX = currentContinuous;
 
-                // 🔥 HARD WIPE: Leert den Dot-Verlauf radikal, wenn getriggert
+                // Leert den Dot-Verlauf, wenn getriggert
                 if (resetTriggered)
                 {
                     _liveSteerBuffer.Clear();
@@ -311,7 +309,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
                 // Puffer auffüllen
                 _liveSteerBuffer.Enqueue(new Point(currentContinuous, currentSteer));
 
-                // 🔥 SPEICHER-KREUZUNGS-SCHUTZ: Wirft aggressiv alles weg, was das Fenster nach hinten verlässt
+                // Wirft alles weg, was das Fenster nach hinten verlässt
                 while (_liveSteerBuffer.Count > 0 && _liveSteerBuffer.Peek().X < displayPastLimit)
                 {
                     _liveSteerBuffer.Dequeue();
@@ -320,7 +318,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
             else
             {
                 currentContinuous = _lapCount + currentDist;
-                // 🔥 KONSTANTE VARIABLE ABSICHERN: Wir nutzen das fixe TG-Fenster auch im Replay
+                // Wir nutzen das fixe Fenster auch im Replay
                 viewWindowPct = s.SteerDistanceWindow / currentTrackLength / (float)s.SteerZoom;
             }
 
@@ -389,9 +387,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
         }).ContinueWith(_ => Interlocked.Exchange(ref _renderBusy, 0), TaskScheduler.Default);
     }
 
-    // =======================================================================
-    //  🔥 REFERENZ: NATIVE BINÄRE SUCHE MIT RANDERWEITERUNG & GLITCH-FIX
-    // =======================================================================
+    // Referenz: binäre Suche mit Randerweiterung
     private static StreamGeometry CreateVerticalRefGeometry(List<ReferencePoint> source, int lapCount, float currentContinuous, float viewWindowPct, double w, double h, float maxVal, float livePosPct)
     {
         StreamGeometry geometry = new StreamGeometry();
@@ -408,7 +404,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
             double lastRenderedDotY = -1000.0;
             List<Point> points = new List<Point>();
 
-            // 🔥 SPITZEN-FIX: Wir laden nicht nur die aktuelle Runde (0),
+            // Wir laden nicht nur die aktuelle Runde (0),
             // sondern zwingend auch die Nachbarrunden von -1 bis 2 ein.
             for (int offset = -1; offset <= 2; offset++)
             {
@@ -453,9 +449,7 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
         return geometry;
     }
 
-    // =======================================================================
-    //  🔥 LIVE: VARIABLE GAP-SEGMENTIERUNG (WUND-TACKER-FRÄSER)
-    // =======================================================================
+    // Live: Segmentierung an Lücken
     private static StreamGeometry CreateVerticalLiveGeometry(Point[] buffer, int count, float currentContinuous, float viewWindowPct, double w, double h, float maxVal, float livePosPct)
     {
         // An empty buffer still yields a frozen geometry so the caller can hand it to the UI
@@ -545,4 +539,4 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
         geometry.Freeze();
         return geometry;
     }
-} // <-- Hier endet die gesamte Klasse
+}
