@@ -136,9 +136,9 @@ namespace PaceMateApp.ViewModels
             double ratio = Math.Clamp(meters / warnMeters, 0d, 1d);
             double total = Math.Max(0, WindowHeight - VertikalerRand);
             long fill = (long)Math.Round(ratio * total);
-            long Kachel = 1_000_000L;
-            if (m > Kachel) m = Kachel;
-            if (fill > Kachel) fill = Kachel;
+            long grenze = 1_000_000L;
+            if (m > grenze) m = grenze;
+            if (fill > grenze) fill = grenze;
             // The meters value sits above bit 21 and the fill below it; both are capped at
             // 1,000,000, which is under 2^20, so the fill never reaches into the meters bits.
             // Example: 42 m with fill 57 gives (42 << 21) | 57.

@@ -207,9 +207,9 @@ namespace PaceMateApp.ViewModels
 
                 // The setting is inverted before being passed on, so the tracker receives whether
                 // full-throttle corners are to be hidden.
-                bool bShowFullThrottleCorners = !(Settings?.ShowFullThrottleCorners ?? false);
+                bool nurBremskurven = !(Settings?.ShowFullThrottleCorners ?? false);
 
-                if (_tracker.StelleKurvenSicher(message.RefData, Settings?.CornerDeltaExitDistanceMeters ?? 40f, bShowFullThrottleCorners))
+                if (_tracker.StelleKurvenSicher(message.RefData, Settings?.CornerDeltaExitDistanceMeters ?? 40f, nurBremskurven))
                 {
                     _tracker.Update(liveDist, liveSpeed, absoluteTotalDist, liveDelta, liveBrake);
                 }

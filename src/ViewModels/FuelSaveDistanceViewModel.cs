@@ -84,12 +84,12 @@ namespace PaceMateApp.ViewModels
                     .BrushConverter();
                 if (bc.ConvertFrom(
                         s.ColorFuelSaveWarn)
-                    is System.Windows.Media.SolidColorBrush arb)
+                    is System.Windows.Media.SolidColorBrush brush)
                 {
                     // A frozen brush is immutable and can be shared with bindings without change
                     // notifications.
-                    if (arb.CanFreeze) arb.Freeze();
-                    BarBrush = arb;
+                    if (brush.CanFreeze) brush.Freeze();
+                    BarBrush = brush;
                 }
 
                 var bgBrush =

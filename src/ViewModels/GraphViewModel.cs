@@ -328,7 +328,7 @@ namespace PaceMateApp.ViewModels
             {
                 bool combined = s.GraphCombineLines;
                 double plotHeightSpeed = combined ? height : height / 4.0;
-                double plotHeightPeda = combined ? height : height / 4.0;
+                double plotHeightPedal = combined ? height : height / 4.0;
                 double plotHeightSteer = combined ? height : height / 4.0;
                 double offsetSpeed = 0;
                 double offsetThrottle = combined ? 0 : (height / 4.0) * 1;
@@ -339,16 +339,16 @@ namespace PaceMateApp.ViewModels
                 Geometry computedSpeedRef = null, computedThrottleRef = null, computedBrakeRef = null, computedSteerRef = null;
 
                 if (s.GraphShowSpeed) computedSpeedLive = CreateLiveGeometry(_speedSnap, speedCount, startDist, viewWindowPct, width, plotHeightSpeed, offsetSpeed, MaxSpeedKmh);
-                if (s.GraphShowThrottle) computedThrottleLive = CreateLiveGeometry(_throttleSnap, throttleCount, startDist, viewWindowPct, width, plotHeightPeda, offsetThrottle, 1.0f);
-                if (s.GraphShowBrake) computedBrakeLive = CreateLiveGeometry(_brakeSnap, brakeCount, startDist, viewWindowPct, width, plotHeightPeda, offsetBrake, 1.0f);
+                if (s.GraphShowThrottle) computedThrottleLive = CreateLiveGeometry(_throttleSnap, throttleCount, startDist, viewWindowPct, width, plotHeightPedal, offsetThrottle, 1.0f);
+                if (s.GraphShowBrake) computedBrakeLive = CreateLiveGeometry(_brakeSnap, brakeCount, startDist, viewWindowPct, width, plotHeightPedal, offsetBrake, 1.0f);
                 if (s.GraphShowSteer) computedSteerLive = CreateLiveGeometry(_steerSnap, steerCount, startDist, viewWindowPct, width, plotHeightSteer, offsetSteer, MaxSteerAngle, isSteer: true);
 
                 if (message.RefData?.LapPoints != null && message.RefData.LapPoints.Count > 0)
                 {
                     var refPoints = message.RefData.LapPoints;
                     if (s.GraphShowSpeedRef) computedSpeedRef = CreateRefGeometry(refPoints, lapCountSnap, startDist, viewWindowPct, width, plotHeightSpeed, offsetSpeed, TelemetryType.Speed, MaxSpeedKmh);
-                    if (s.GraphShowThrottleRef) computedThrottleRef = CreateRefGeometry(refPoints, lapCountSnap, startDist, viewWindowPct, width, plotHeightPeda, offsetThrottle, TelemetryType.Throttle, 1.0f);
-                    if (s.GraphShowBrakeRef) computedBrakeRef = CreateRefGeometry(refPoints, lapCountSnap, startDist, viewWindowPct, width, plotHeightPeda, offsetBrake, TelemetryType.Brake, 1.0f);
+                    if (s.GraphShowThrottleRef) computedThrottleRef = CreateRefGeometry(refPoints, lapCountSnap, startDist, viewWindowPct, width, plotHeightPedal, offsetThrottle, TelemetryType.Throttle, 1.0f);
+                    if (s.GraphShowBrakeRef) computedBrakeRef = CreateRefGeometry(refPoints, lapCountSnap, startDist, viewWindowPct, width, plotHeightPedal, offsetBrake, TelemetryType.Brake, 1.0f);
                     if (s.GraphShowSteerRef) computedSteerRef = CreateRefGeometry(refPoints, lapCountSnap, startDist, viewWindowPct, width, plotHeightSteer, offsetSteer, TelemetryType.Steer, MaxSteerAngle, isSteer: true);
                 }
 

@@ -301,7 +301,7 @@ namespace PaceMateApp.ViewModels
                 // Lokales Fenster um den Cursor; ein Treffer am Fensterrand gilt nicht als bestaetigt.
                 int bestLok = -1;
                 int bestOff = 0;
-                double terLok = double.MaxValue;
+                double minD2Lok = double.MaxValue;
                 for (int off = -SpatialSuchfenster; off <= SpatialSuchfenster; off++)
                 {
                     int idx = _letzterSpatialIndex + off;
@@ -311,7 +311,7 @@ namespace PaceMateApp.ViewModels
                     double dLat = list[idx].Lat - liveLat;
                     double dLon = (list[idx].Lon - liveLon) * latCorr;
                     double d2 = dLat * dLat + dLon * dLon;
-                    if (d2 < terLok) { terLok = d2; bestLok = idx; bestOff = off; }
+                    if (d2 < minD2Lok) { minD2Lok = d2; bestLok = idx; bestOff = off; }
                 }
                 // A best match within 20 frames of the window edge (offset beyond ±380) may mean
                 // the true nearest point lies outside the window, so the cursor is not confirmed
@@ -325,13 +325,13 @@ namespace PaceMateApp.ViewModels
             }
 
             int best = 0;
-            double terGlob = double.MaxValue;
+            double minD2Glob = double.MaxValue;
             for (int i = 0; i < n; i++)
             {
                 double dLat = list[i].Lat - liveLat;
                 double dLon = (list[i].Lon - liveLon) * latCorr;
                 double d2 = dLat * dLat + dLon * dLon;
-                if (d2 < terGlob) { terGlob = d2; best = i; }
+                if (d2 < minD2Glob) { minD2Glob = d2; best = i; }
             }
             _letzterSpatialIndex = best;
             return best;

@@ -229,11 +229,11 @@ namespace PaceMateApp.ViewModels
 
                 // Die Exit-Distanz ist konfigurierbar (Standard 40m); ShowFullThrottleCorners
                 // steuert, ob Vollgas-Kurven herausgefiltert werden.
-                bool runDerKurve = !Settings?.ShowFullThrottleCorners ?? true;
+                bool nurBremskurven = !Settings?.ShowFullThrottleCorners ?? true;
                 float exitDistance = Settings?.StatsExitDistanceMeters ?? 40f;
                 // Tracking only runs when the tracker could set up corners from the reference
                 // data. Without reference data the display keeps its last corner values.
-                if (_tracker.StelleKurvenSicher(message.RefData, exitDistance, nurBremskurven: runDerKurve))
+                if (_tracker.StelleKurvenSicher(message.RefData, exitDistance, nurBremskurven: nurBremskurven))
                     _tracker.Update(currentDistPct, currentSpeed, myPos);
             }
 
