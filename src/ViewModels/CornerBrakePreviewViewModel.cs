@@ -321,9 +321,7 @@ namespace PaceMateApp.ViewModels
                 return;
 
             // Verarbeitung asynchron im UI-Thread.
-            var app = System.Windows.Application.Current;
-            var dispatcher = app?.Dispatcher;
-            dispatcher?.BeginInvoke(() => Verarbeite(message));
+            System.Windows.Application.Current?.Dispatcher?.BeginInvoke(() => Verarbeite(message));
         }
 
         private void Verarbeite(TelemetryUpdateMessage message)
@@ -340,8 +338,7 @@ namespace PaceMateApp.ViewModels
 
             // Replay: Position und Bremswert aus der IBT-Aufzeichnung zur aktuellen Sessionzeit,
             // wenn der nächste Punkt höchstens 2 s davon abweicht.
-            var myData = MyIbtData;
-            var myIbt = myData?.LapPoints;
+            var myIbt = MyIbtData?.LapPoints;
             if (_isReplayActive && myIbt != null && myIbt.Count > 0)
             {
                 int syncIdx = GetClosestIbtIndex(_currentLiveSessionTime, myIbt);

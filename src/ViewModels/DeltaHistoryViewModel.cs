@@ -115,8 +115,7 @@ namespace PaceMateApp.ViewModels
 
             if (_isReplayActive)
             {
-                var ibt = MyIbtData;
-                var ibtPoints = ibt?.LapPoints;
+                var ibtPoints = MyIbtData?.LapPoints;
                 if (ibtPoints != null && ibtPoints.Count > 0)
                 {
                     int ibtIdx = GetClosestIbtIndex(_currentLiveSessionTime, ibtPoints);
@@ -157,7 +156,7 @@ namespace PaceMateApp.ViewModels
             bool entersPit = onPit && !_wasOnPitRoad;
             _wasOnPitRoad = onPit;
 
-            if (message.PlayerTrackSurface == (int)PaceMateApp.Models.TrackSurface.OffTrack)
+            if (message.PlayerTrackSurface == PaceMateApp.Models.TrackSurface.OffTrack)
                 _lastOffTrackSessionTime = _currentLiveSessionTime;
             // Requires a positive stamp because -1 means never off track.
             bool recentlyOffTrack = _lastOffTrackSessionTime > 0 &&
@@ -178,7 +177,7 @@ namespace PaceMateApp.ViewModels
                 isCompletelyOutOfRace = true;
 
             if (message.PlayerTrackSurface ==
-                (int)PaceMateApp.Models.TrackSurface.NotInWorld)
+                PaceMateApp.Models.TrackSurface.NotInWorld)
                 isCompletelyOutOfRace =
                     true;
 

@@ -408,13 +408,13 @@ public partial class SteerDiffViewModel : ObservableObject, IDisposable
             // sondern zwingend auch die Nachbarrunden von -1 bis 2 ein.
             for (int offset = -1; offset <= 2; offset++)
             {
-                float localMinDist = (minContinuousX - (float)lapCount) - offset;
+                float localMinDist = (minContinuousX - lapCount) - offset;
                 int startIdx = FindStartIndexByDistance(source, localMinDist);
 
                 for (int i = startIdx; i < source.Count; i++)
                 {
                     var pt = source[i];
-                    float contX = pt.DistancePct + (float)lapCount + offset;
+                    float contX = pt.DistancePct + lapCount + offset;
 
                     if (contX > maxContinuousX) break;
 
