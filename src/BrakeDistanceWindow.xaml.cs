@@ -34,22 +34,3 @@ public partial class BrakeDistanceWindow : Window, IOverlayWindow
     private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
         { if (DataContext is PaceMateApp.ViewModels.BrakeDistanceViewModel vm) Application.Current.Dispatcher.BeginInvoke(new Action(() => vm.WindowHeight = Math.Max(10, e.NewSize.Height))); }
 }
-
-public partial class BrakeFlashWindow : Window, IOverlayWindow
-{
-    private const string GeometrieStamm = "BrakeFlash";
-
-    public int SlotIndex { get; }
-
-    public BrakeFlashWindow() : this(0) { }
-
-    public BrakeFlashWindow(int slotIndex)
-    {
-        InitializeComponent();
-        SlotIndex = slotIndex;
-        // Geometry is bound after InitializeComponent so saved position and size override the XAML
-        // defaults.
-        OverlayGeometry.Bind(this, GeometrieStamm, slotIndex);
-        if (slotIndex > 0) Title += " " + (slotIndex + 1);
-    }
-}

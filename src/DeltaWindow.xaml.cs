@@ -10,13 +10,3 @@ public partial class DeltaWindow : Window, IOverlayWindow
     /// </summary>
     public DeltaWindow() => InitializeComponent();
 }
-
-public partial class DeltaHistoryWindow : Window, IOverlayWindow
-{
-    public DeltaHistoryWindow() => InitializeComponent();
-}
-
-public partial class FuelWindow : Window, IOverlayWindow
-{
-    public FuelWindow() => InitializeComponent();
-}
