@@ -251,7 +251,7 @@ public partial class TrackMapView : UserControl
         pfad.Stroke = Pinsel(PinselFuer(bogen));
         // Breiter als das Streckenband, der ausgewählte am breitesten; durch
         // den Massstab geteilt, damit die Breite auf dem Bildschirm gleich bleibt.
-        pfad.StrokeThickness = (bogen.IstAusgewaehlt ? 6 : 4) / massstab;
+        pfad.StrokeThickness = (bogen.IstAusgewaehlt ? StrichAusgewaehlt : StrichBogen) / massstab;
 
         SetzeEineBeschriftung(bogen);
     }
