@@ -118,10 +118,10 @@ namespace PaceMateApp.Models
         public ReferencePoint ClosestRefPoint { get; set; }
         public int Gear { get; set; }
         /// <summary>
-        /// The default surface code is 3. Only the producer of this message gives that code its
-        /// meaning.
+        /// The default surface code is 3, OnTrack, so a message built without a surface value
+        /// counts as on track.
         /// </summary>
-        public int PlayerTrackSurface { get; set; } = 3;
+        public int PlayerTrackSurface { get; set; } = TrackSurface.OnTrack;
         public bool IsOnPitRoad { get; set; }
         public bool IsReplayPlaying { get; set; }
         public int ReplayPlaySpeed { get; set; }
