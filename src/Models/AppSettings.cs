@@ -5,7 +5,7 @@ namespace PaceMateApp.Models
 {
     public partial class AppSettings : ObservableObject
     {
-        // ── Процессные настройки ──────────────────────────────────────────────
+        // ── Prozesseinstellungen ──────────────────────────────────────────────
         [ObservableProperty] private bool _overlaysLocked;
         /// <summary>
         /// Each field generates a public property that raises PropertyChanged when set. The hotkey
@@ -17,7 +17,7 @@ namespace PaceMateApp.Models
         [ObservableProperty] private int _lineDiffZoomInHotkeyId;
         [ObservableProperty] private int _lineDiffZoomOutHotkeyId;
 
-        // ── Видимость окон ────────────────────────────────────────────────────
+        // ── Sichtbarkeit der Fenster ──────────────────────────────────────────
         [ObservableProperty] private bool _showTelemetry;
         [ObservableProperty] private bool _showDelta;
         [ObservableProperty] private bool _showDeltaHistory;
@@ -38,7 +38,7 @@ namespace PaceMateApp.Models
         [ObservableProperty] private bool _showFuelSaveDistance;
         [ObservableProperty] private bool _showFuel;
 
-        // ── Правила отображения ───────────────────────────────────────────────
+        // ── Anzeigeregeln ─────────────────────────────────────────────────────
         /// <summary>
         /// The field initializers here and below are the defaults for a new instance. Fields
         /// without one start at false, 0 or the enum's default.
